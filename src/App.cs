@@ -73,7 +73,7 @@ namespace QuavoZo
 
         private const string HomeUrl = "https://app.example/";
 
-        internal static string Home { get { return HomeUrl; } }
+        internal static string Home { get { return Environment.GetEnvironmentVariable("QUAVOZO_HOME") ?? HomeUrl; } }
 
         [DllImport("user32.dll")]
         private static extern bool SetProcessDPIAware();
