@@ -117,7 +117,7 @@ namespace Microsoft.Web.WebView2.Core
             {
                 string href = Attribute(a, "href");
                 Uri link;
-                if (!System.Uri.TryCreate(new Uri(uri), href, out link)) continue;
+                if (!Uri.TryCreate(new Uri(uri), href, out link)) continue;
                 bool blank = Attribute(a, "target") == "_blank";
                 var button = new Button { Text = a.Groups[2].Value, AutoSize = true };
                 button.Click += delegate(object s, EventArgs e)
