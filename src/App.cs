@@ -220,6 +220,8 @@ namespace QuavoZo
                     _web.CoreWebView2.Navigate(uri);
                 return;
             }
+            if (!uri.StartsWith("mailto:", StringComparison.OrdinalIgnoreCase) && !uri.StartsWith("tel:", StringComparison.OrdinalIgnoreCase))
+                return;
             try { Process.Start(new ProcessStartInfo(uri) { UseShellExecute = true }); }
             catch (Exception ex) { Program.Log("OpenUri failed: " + ex.Message); }
         }

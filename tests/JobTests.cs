@@ -60,12 +60,14 @@ namespace QuavoZo.Tests
         }
 
         [Fact]
-        public void MailtoLinkIsCancelledInTheView()
+        public void MailtoLinkIsCancelledInTheViewAndAFileLinkIsNotHandedToTheSystem()
         {
             using (MainForm form = Open(""))
             {
                 Click(form, "mail");
                 Assert.DoesNotContain("Nav completed", NewLog());
+                Click(form, "file");
+                Assert.DoesNotContain("OpenUri failed", NewLog());
             }
         }
 
@@ -127,7 +129,7 @@ namespace QuavoZo.Tests
                     HttpListenerContext context = listener.GetContext();
                     string path = context.Request.Url.AbsolutePath;
                     string page = path == "/" ? "<title>Home</title><a href=\"/two\" target=\"_blank\">two</a>"
-                        + "<a href=\"mailto:a@example.com\">mail</a><a href=\"javascript:window.close()\">close</a>"
+                        + "<a href=\"mailto:a@example.com\">mail</a><a href=\"file:///missing.txt\">file</a><a href=\"javascript:window.close()\">close</a>"
                         : path == "/two" ? "<title>Two</title>" : null;
                     context.Response.StatusCode = page == null ? 404 : 200;
                     byte[] body = Encoding.UTF8.GetBytes(page ?? "");
