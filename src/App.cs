@@ -205,10 +205,10 @@ namespace QuavoZo
                 _web.CoreWebView2.Navigate(Program.Home);
             }
             catch (Exception ex)
-        {
-            Program.Log("Init failed: " + ex);
-            MessageBox.Show("启动失败，请确认电脑已安装 Microsoft Edge WebView2 运行环境。\n\n" + ex.Message, "小A同城", MessageBoxButtons.OK, MessageBoxIcon.Error);
-        }
+            {
+                Program.Log("Init failed: " + ex);
+                MessageBox.Show("启动失败，请确认电脑已安装 Microsoft Edge WebView2 运行环境。\n\n" + ex.Message, "小A同城", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
         }
 
         private void OpenUri(string uri)
