@@ -199,7 +199,7 @@ namespace QuavoZo
                         string title = await _web.CoreWebView2.ExecuteScriptAsync("document.title");
                         Program.Log("Document title=" + title);
                     }
-                    catch (Exception ex2) { Program.Log("Title read failed: " + ex2.Message); }
+                    catch (Exception ex) { Program.Log("Title read failed: " + ex.Message); }
                 };
 
                 _web.CoreWebView2.Navigate(Program.Home);
